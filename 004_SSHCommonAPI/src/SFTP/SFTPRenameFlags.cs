@@ -1,0 +1,11 @@
+namespace SSHCommonAPI.SFTP
+{
+	// SSH_FXP_RENAME Flags
+
+	public enum SFTPRenameFlags
+	{	// Version 4 only
+		SSH_FXP_RENAME_OVERWRITE	= 0x00000001,
+		SSH_FXP_RENAME_ATOMIC		= 0x00000002,
+		SSH_FXP_RENAME_NATIVE		= 0x00000004,
+	}
+}
