@@ -24,6 +24,8 @@ namespace UtilAPI
 		protected bool			m_bIsFTPS;
 		protected string		m_strDSAHostKeyFile = "";
 		protected string		m_strRSAHostKeyFile = "";
+		protected string		m_strName = "";
+		protected Host			m_DefaultHost;
 
 		// Address and port the listener binds.
 		public string Address { get { return m_strAddress; } set { m_strAddress = value; } }
@@ -48,5 +50,9 @@ namespace UtilAPI
 		// PEM files of the host keys, empty when the listener has none of that kind.
 		public string DSAHostKeyFile { get { return m_strDSAHostKeyFile; } set { m_strDSAHostKeyFile = value; } }
 		public string RSAHostKeyFile { get { return m_strRSAHostKeyFile; } set { m_strRSAHostKeyFile = value; } }
+		// The listener's name in the settings, shown in the session list.
+		public string Name { get { return m_strName; } set { m_strName = value; } }
+		// The host that a user name without "@host" logs on to.
+		public Host DefaultHost { get { return m_DefaultHost; } set { m_DefaultHost = value; } }
 	}
 }

@@ -134,7 +134,7 @@ namespace SSHServer
 			Log(LogLevel.basic, LogSeverity.force, LogType.both_server, "***Priveren SSH Server Starting**");
 
 			// Create a listener
-			listeners = Core.GetListeners( new Core.NewListenerCB(_NewListener), ServiceType.SFTP );
+			listeners = Core.GetListeners( new Core.NewListenerCB(_NewListener), UtilAPI.ServiceType.SFTP );
 			// A null result stops startup before the heartbeat is set up. The service still
 			// reports as started but does no work.
 			if (listeners == null)
