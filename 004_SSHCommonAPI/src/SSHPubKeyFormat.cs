@@ -275,8 +275,8 @@ namespace SSHCommonAPI
 				if(i > 0)
 					strRet.Append(':');
 
-				// The "x" format drops leading zeros, so byte 0x0a appears as "a" instead of "0a".
-				strRet.Append(Hash[i].ToString("x"));
+				// Two hex digits a byte, as ssh-keygen prints them: 0x0a is "0a".
+				strRet.Append(Hash[i].ToString("x2"));
 			}
 
 			return strRet.ToString();

@@ -40,7 +40,7 @@ namespace SSHServerAPI.SFTP {
             }
             set {
                 m_size = value;
-                m_flags |= SFTPAttrFlags.SIZE;
+                m_flags |= SFTPAttrFlags.SSH_FILEXFER_ATTR_SIZE;
             }
         }
 
@@ -61,7 +61,7 @@ namespace SSHServerAPI.SFTP {
                 // Sub-second part in nanoseconds: ticks are 100 ns, so 2.5 s past a whole second
                 // gives 5,000,000 ticks and 500,000,000 ns.
                 this.m_mtime_seconds = (UInt32)( d.Ticks % 10000000 ) * 100;
-                this.m_flags |= SFTPAttrFlags.MODIFYTIME;
+                this.m_flags |= SFTPAttrFlags.SSH_FILEXFER_ATTR_MODIFYTIME;
             }
         }
 
@@ -75,7 +75,7 @@ namespace SSHServerAPI.SFTP {
                 TimeSpan d = value - new DateTime( 1970, 1, 1 );
                 this.m_createtime = (long)d.TotalSeconds;
                 this.m_createtime_seconds = (UInt32)( d.Ticks % 10000000 ) * 100;
-                this.m_flags |= SFTPAttrFlags.CREATETIME;
+                this.m_flags |= SFTPAttrFlags.SSH_FILEXFER_ATTR_CREATETIME;
             }
         }
 
@@ -85,7 +85,7 @@ namespace SSHServerAPI.SFTP {
                 TimeSpan d = value - new DateTime( 1970, 1, 1 );
                 this.m_atime = (long)d.TotalSeconds;
                 this.m_atime_seconds = (UInt32)( d.Ticks % 10000000 ) * 100;
-                this.m_flags |= SFTPAttrFlags.ACCESSTIME;
+                this.m_flags |= SFTPAttrFlags.SSH_FILEXFER_ATTR_ACCESSTIME;
             }
         }
 

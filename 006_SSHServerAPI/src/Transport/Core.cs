@@ -454,14 +454,16 @@ namespace SSHServerAPI.Transport
 		}
 
 		/// <summary>
-		/// Write callback of m_TCPWriteStream; each write becomes its own asynchronous send. A
-		/// missing socket is reported only before close.
+		/// Write callback of m_TCPWriteStream; each write is sent in order. A missing socket is
+		/// reported only before close.
 		/// </summary>
 		protected void _PacketSend(byte[] Buf, int nOffset, int nLen)
 		{
 			if(m_Socket != null)
 			{
-				_Send(Buf, nOffset, nLen, new AsyncCallback(AsyncSendNOP), null);
+				// Sent before returning: the caller reuses its buffer for the next packet, and a
+				// disconnect closes the socket right after its packet.
+				m_Socket.Send(Buf, nOffset, nLen, SocketFlags.None);
 			}
 			else if(m_RunState != RunState.CLOSED)
 			{

@@ -1,9 +1,7 @@
 using System;
 using System.Security.Cryptography;
-using SSHCommonAPI.Crypt;
 using SSHCommonAPI.Transport;
 using UtilAPI;
-using UtilAPI.Log;
 
 namespace SSHServerAPI.Transport {
     /// <summary>
