@@ -122,11 +122,13 @@ namespace Tests
 
 		/// <summary>
 		/// The next packet's payload as a stream positioned after its type, which must be the one
-		/// given.
+		/// given; window adjusts on the way are passed over unless one is asked for.
 		/// </summary>
 		public SSH2BufferStream ReadPacket(PacketType type)
 		{
 			byte[] payload = ReadPacket();
+			while(payload[0] == (byte)PacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST && type != PacketType.SSH_MSG_CHANNEL_WINDOW_ADJUST)
+				payload = ReadPacket();
 			if(payload[0] != (byte)type)
 				throw new InvalidDataException("Expected " + type + ", got " + (PacketType)payload[0]);
 			SSH2BufferStream stream = new SSH2BufferStream();
@@ -156,6 +158,7 @@ namespace Tests
 		{
 			Channel channel = new Channel(Core, 7, "session", 1 << 20, 32768);
 			PacketDispatch dispatch = Dispatch;
+			Field(dispatch, "m_Core").SetValue(dispatch, Core);
 			Field(dispatch, "m_ExecState").SetValue(dispatch, PacketDispatch.ExecState.CHANNEL);
 			((System.Collections.ArrayList)Field(dispatch, "m_lstChannel").GetValue(dispatch)).Add(channel);
 			return channel;

@@ -36,6 +36,7 @@ namespace SSHServerAPI.SCP
         private bool m_bCReceived;
         private string m_strLine;
         private Guid m_SessionID;
+        private WMIProvider m_WMI = new WMIProvider();
 
         public Subsystem(Channel channel, string root, string strCommand)
         {
@@ -80,12 +81,16 @@ namespace SSHServerAPI.SCP
             }
 
             m_bTime = false;
-            if (strParams.IndexOf("t") >= 0)
+            if (strParams.IndexOf("p") >= 0)
             {
                 m_bTime = true;
             }
 
             m_fileStream = File.Open(m_strPath, fileMode, fileAccess, fileShare);
+            if (m_bUpload)
+                m_WMI.IncReceivesInProgress();
+            else
+                m_WMI.IncSendsInProgress();
 
             if (m_bUpload)
                 SendZero();
@@ -101,6 +106,29 @@ namespace SSHServerAPI.SCP
             Log(LogLevel.LEVEL_DEBUG, LogSeverity.INFO, LogType.SCP, "SCP subchannel closed");
             if (m_SessionStats != null)
                 m_SessionStats.Dispose();
+            if (m_fileStream != null)
+                EndTransfer(false);
+        }
+
+        /// <summary>
+        /// Closes the file and moves the counts; a finished transfer also sends its notification.
+        /// </summary>
+        private void EndTransfer(bool bDone)
+        {
+            m_fileStream.Close();
+            m_fileStream = null;
+            if (m_bUpload)
+            {
+                m_WMI.DecReceivesInProgress();
+                if (bDone) m_WMI.IncFilesReceived(); else m_WMI.IncFilesReceivedErrors();
+            }
+            else
+            {
+                m_WMI.DecSendsInProgress();
+                if (bDone) m_WMI.IncFilesSent(); else m_WMI.IncFilesSentErrors();
+            }
+            if (bDone)
+                m_Channel.Transport.ServerSession.SendNotification(m_bUpload ? PARSENotiEvent.FileUploaded : PARSENotiEvent.FileDownloaded, m_strPath, null);
         }
 
 		public SessionStats GetSessionStats()
@@ -188,7 +216,7 @@ namespace SSHServerAPI.SCP
                             }
                             else
                             {
-                                nLastSlash = m_strPath.LastIndexOf('\\');
+                                nLastSlash = m_strPath.LastIndexOf(Path.DirectorySeparatorChar);
                                 strName = m_strPath.Substring(nLastSlash + 1);
 
                                 m_FileSize = m_fileStream.Length;
@@ -206,10 +234,11 @@ namespace SSHServerAPI.SCP
                 case SCPState.TIME_SENT:
                     {
                         m_packet.Position = 0;
-                        nLastSlash = m_strPath.LastIndexOf('\\');
+                        nLastSlash = m_strPath.LastIndexOf(Path.DirectorySeparatorChar);
                         strName = m_strPath.Substring(nLastSlash + 1);
 
-                        strLine = "C0700 " + m_fileStream.Length + " " + strName + '\n';
+                        m_FileSize = m_fileStream.Length;
+                        strLine = "C0700 " + m_FileSize + " " + strName + '\n';
                         Log(LogLevel.LEVEL_DEBUG, LogSeverity.INFO, LogType.SCP, strLine);
 
                         writeBytes(strLine);
@@ -283,7 +312,7 @@ namespace SSHServerAPI.SCP
 
             if (m_BytesCopied == m_FileSize)
             {
-                m_fileStream.Close();
+                EndTransfer(true);
                 SendZero();
                 m_nState = SCPState.FINISHED;
             }
@@ -317,6 +346,9 @@ namespace SSHServerAPI.SCP
                 }
                 else if (m_BytesCopied == m_FileSize)
                 {
+                    // The whole file is out: a zero byte tells the client it ended well.
+                    EndTransfer(true);
+                    SendZero();
                     bLastPacket = true;
                     m_nState = SCPState.FINISHED;
                 }

@@ -280,6 +280,33 @@ namespace SSHServerAPI.Transport
 					return 1;
 				}
 			}
+			else if (strRequest.Equals("exec") && m_Transport.ServerSession.Host != null && m_Transport.ServerSession.User != null)
+			{
+				// "scp -t <path>" receives an upload, "scp -f <path>" sends a download; the root is
+				// the one the sftp subsystem gives the user.
+				string strCommand = buffer.ReadPrefixedString();
+				if (strCommand.StartsWith("scp ") && (strCommand.IndexOf(" -t") > 0 || strCommand.IndexOf(" -f") > 0))
+				{
+					try
+					{
+						m_subSystem = new SCP.Subsystem(this, homeDir, strCommand);
+					}
+					catch (Exception e)
+					{
+						Log(LogLevel.INFORMATIONAL, LogSeverity.MAJOR, LogType.SCP, "channel", strCommand, null, e.Message);
+					}
+				}
+				if (m_subSystem != null)
+				{
+					if (bRep)
+					{
+						PacketOut Packet3 = new PacketOut(PacketType.SSH_MSG_CHANNEL_SUCCESS);
+						Packet3.Payload.WriteUInt32(RemoteId, true);
+						m_Transport.SendPacket(Packet3);
+					}
+					return 1;
+				}
+			}
 			// Request failed
 			if (bRep)  // should we reply?
 			{
