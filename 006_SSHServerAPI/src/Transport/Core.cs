@@ -1000,10 +1000,10 @@ namespace SSHServerAPI.Transport
 			lock(this)
 			{
 				// Check if this is for us :-)
-				if(m_Dispatch.KeyExchanging && !Kex.Processor.IsKexPacket(PacketType))
+				if(m_Dispatch.KeyExchanging && !Kex.Processor.IsKexPacket(PacketType) && PacketType != PacketType.MSG_DISCONNECT)
 				{
-					// While keys are being exchanged only key-exchange messages go out; the rest
-					// wait in m_lstPacketOut.
+					// While keys are being exchanged only key-exchange messages and a disconnect go
+					// out; the rest wait in m_lstPacketOut.
 					m_lstPacketOut.Add(Packet);
 				}
 				else
