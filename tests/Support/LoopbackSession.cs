@@ -221,5 +221,19 @@ namespace Tests
 		{
 			return obj.GetType().GetField(strName, BindingFlags.Instance | BindingFlags.NonPublic);
 		}
+
+		/// <summary>
+		/// Starts the dispatcher as the client's version line does (its KEXINIT is read) and leaves
+		/// it as a finished key exchange does: RUNNING, keys exchanged, a session id set.
+		/// </summary>
+		public void KeysExchanged()
+		{
+			Dispatch.Start(Core);
+			ReadPacket(PacketType.SSH_MSG_KEX_INIT);
+			Field(Dispatch, "m_ExecState").SetValue(Dispatch, PacketDispatch.ExecState.RUNNING);
+			Session.KeyExchanged = true;
+			Session.ID = new SSHCommonAPI.Transport.Kex.ExchangeHash();
+			Session.ID.Hash = Guid.NewGuid().ToByteArray();
+		}
 	}
 }

@@ -192,7 +192,7 @@ namespace SSHServerAPI.Transport
             SendSSHPackets(ref m_SendBuffer);
 
             // Did SendSSHPackets send all the data?
-            if (m_SendBuffer.Length == 0)
+            if (m_SendBuffer.Length == 0 && m_subSystem != null)
             {
                 // Let the client respond with more packets
                 m_subSystem.Continue();

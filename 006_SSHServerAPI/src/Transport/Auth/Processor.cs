@@ -402,6 +402,9 @@ namespace SSHServerAPI.Transport.Auth
 					// past the expiration date, so we need to block this login
 					LogUser(LogLevel.Error, LogSeverity.Error, LogType.Authentication, "Error.AccountExpired");
 					Core.ServerSession.Notification.SendLoginNotification(PARSENotiEvent.LoginFailedAccountExpired, m_AuthHost, m_AuthUser, 0, null);
+					if (m_AuthUser.SysAdmin == false) {
+						m_AuthHost.DecrementConnection(m_AuthUser.AnonUser);
+					}
 					Core.Disconnect(DisconnectCode.ServiceNotAvailable, "Error.AccountExpired");
 					return true;
 				} else if (m_AuthUser.AccountDisabled) {
