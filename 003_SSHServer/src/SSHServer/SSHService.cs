@@ -17,6 +17,8 @@ namespace SSHServer
 		private System.ComponentModel.Container components = null;
 		private System.Timers.Timer HeartBeatTimer;
 		private UtilAPI.Listener[] listeners = null;
+		private SSHServerAPI.PerfMonProvider m_oPerfMon = null;
+		private SSHServerAPI.WS_FTP_Server m_oWMI = null;
 
 		public SSHService()
 		{
@@ -98,6 +100,12 @@ namespace SSHServer
 
 			Log(UtilAPI.LogLevel.Major, UtilAPI.LogSeverity.Info, UtilAPI.LogType.Success, "***Priveren WS_FTP Server Starting**");
 
+			// Publish the counts as performance counters and through WMI
+			m_oPerfMon = new SSHServerAPI.PerfMonProvider();
+			m_oPerfMon.Initialize();
+			m_oWMI = new SSHServerAPI.WS_FTP_Server();
+			m_oWMI.Published = true;
+
 			// If no listeners are returned, OnStart returns before the heartbeat timer is started.
 			listeners = Core.GetListeners(new Core.NewListenerCB(_NewListener), UtilAPI.ServiceType.SvcWSFTP);
 			if ( listeners == null )
@@ -154,6 +162,9 @@ namespace SSHServer
 						sshListener.OnHeartbeat();
 					}
 				}
+
+				// Copy the counts into the performance counters
+				m_oPerfMon.Publish();
 			}
 			catch ( Exception exc )
 			{

@@ -49,6 +49,8 @@ namespace SSHServer
 		private System.ComponentModel.Container components;
 		private System.Timers.Timer HeartBeatTimer;
 		private Listener[] listeners = null;
+		private PerfMonProvider m_oPerfMon = null;
+		private SSH_Server m_oWMI = null;
 
 		// Constructor
 		public SSHService()
@@ -75,8 +77,22 @@ namespace SSHServer
 				Process.Start(GetFrameworkPath() + "v2.0.50727\\InstallUtil.exe", @"-uninstall """ + GetExeName() + @"""");
 				return;
 			}
+			else if (argList.Contains("-debug"))
+			{
+				// Runs the service in the foreground with Core's log shown in a DebugWindow;
+				// closing the window stops the service.
+				SSHService service = new SSHService();
+				DebugWindow window = new DebugWindow();
+				Core.LogCB logCB = new Core.LogCB(window.Log);
+				Core.LogEvent += logCB;
+				service.OnStart(args);
+				System.Windows.Forms.Application.Run(window);
+				Core.LogEvent -= logCB;
+				service.OnStop();
+				return;
+			}
 
-			// Without -install or -remove the process runs as a service; this call blocks until
+			// Without -install, -remove or -debug the process runs as a service; this call blocks until
 			// the service stops.
 			ServiceBase.Run(new SSHService() );
 		}
@@ -132,6 +148,12 @@ namespace SSHServer
 			Core.SetDefaultService("SFTP");
 			// Log that we are starting up
 			Log(LogLevel.basic, LogSeverity.force, LogType.both_server, "***Priveren SSH Server Starting**");
+
+			// Publish the counts as performance counters and through WMI
+			m_oPerfMon = new PerfMonProvider();
+			m_oPerfMon.Initialize();
+			m_oWMI = new SSH_Server();
+			m_oWMI.Published = true;
 
 			// Create a listener
 			listeners = Core.GetListeners( new Core.NewListenerCB(_NewListener), UtilAPI.ServiceType.SFTP );
@@ -207,6 +229,9 @@ namespace SSHServer
 						sshlistener.OnHeartbeat();
 					}
 				}
+
+				// Copy the counts into the performance counters
+				m_oPerfMon.Publish();
 			}
 			catch (Exception ex)
 			{
