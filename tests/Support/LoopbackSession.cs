@@ -112,9 +112,9 @@ namespace Tests
 		/// </summary>
 		public byte[] ReadPacket()
 		{
-			byte[] header = ReadBytes(5);
+			byte[] header = ReadBytes(Client, 5);
 			int nLength = IPAddress.NetworkToHostOrder(BitConverter.ToInt32(header, 0));
-			byte[] rest = ReadBytes(nLength - 1);
+			byte[] rest = ReadBytes(Client, nLength - 1);
 			byte[] payload = new byte[nLength - 1 - header[4]];
 			Array.Copy(rest, payload, payload.Length);
 			return payload;
@@ -137,12 +137,15 @@ namespace Tests
 			return stream;
 		}
 
-		private byte[] ReadBytes(int nLength)
+		/// <summary>
+		/// Exactly nLength bytes from the socket.
+		/// </summary>
+		public static byte[] ReadBytes(Socket socket, int nLength)
 		{
 			byte[] buf = new byte[nLength];
 			for(int n = 0; n < nLength; )
 			{
-				int nRecv = Client.Receive(buf, n, nLength - n, SocketFlags.None);
+				int nRecv = socket.Receive(buf, n, nLength - n, SocketFlags.None);
 				if(nRecv == 0)
 					throw new EndOfStreamException();
 				n += nRecv;

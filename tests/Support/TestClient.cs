@@ -199,15 +199,7 @@ namespace Tests
 
 		private byte[] Read(int nLength)
 		{
-			byte[] buf = new byte[nLength];
-			for(int n = 0; n < nLength; )
-			{
-				int nRecv = Socket.Receive(buf, n, nLength - n, SocketFlags.None);
-				if(nRecv == 0)
-					throw new EndOfStreamException();
-				n += nRecv;
-			}
-			return buf;
+			return LoopbackSession.ReadBytes(Socket, nLength);
 		}
 
 		public static byte[] Expect(byte[] payload, PacketType type)
