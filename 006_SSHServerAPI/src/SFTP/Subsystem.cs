@@ -254,10 +254,7 @@ namespace SSHServerAPI.SFTP {
             else
                 m_WMI.IncSendsInProgress();
 
-            m_Handles.Add( h.Handle, h );
-            SFTPPacket reply = NewPacket( PacketType.SSH_FXP_HANDLE, nId );
-            reply.Buffer.WritePrefixedString( h.Handle );
-            Send( reply );
+            AddHandle( nId, h );
         }
 
 
@@ -387,6 +384,12 @@ namespace SSHServerAPI.SFTP {
             fxp_handle h = new fxp_handle( folder, rights );
             h.Filename = ToVirtual( strPath );
             h.Collection = folder.GetCollection();
+            AddHandle( nId, h );
+        }
+
+
+        // Keeps a new handle and answers the request with it.
+        private void AddHandle( uint nId, fxp_handle h ) {
             m_Handles.Add( h.Handle, h );
             SFTPPacket reply = NewPacket( PacketType.SSH_FXP_HANDLE, nId );
             reply.Buffer.WritePrefixedString( h.Handle );
