@@ -77,8 +77,10 @@ namespace Tests
 			Assert.Equal(new byte[] { 0 }, Receive(1));
 			Send(up, Encoding.ASCII.GetBytes("C0644 " + content.Length + " up.bin\n"));
 			Assert.Equal(new byte[] { 0 }, Receive(1));
-			for(int n = 0; n < content.Length; n += 30000)
-				Send(up, content.Skip(n).Take(30000).ToArray());
+			// scp's closing zero rides in the last data packet.
+			byte[] sent = content.Concat(new byte[] { 0 }).ToArray();
+			for(int n = 0; n < sent.Length; n += 29000)
+				Send(up, sent.Skip(n).Take(29000).ToArray());
 			Assert.Equal(new byte[] { 0 }, Receive(1));
 			Assert.Equal(content, File.ReadAllBytes(Path.Combine(Root, "alice", "up.bin")));
 			Assert.Equal(nReceived + 1, counts.FilesReceived);

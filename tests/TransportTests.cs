@@ -171,7 +171,7 @@ namespace Tests
 				client.Send(PacketType.SSH_MSG_DISCONNECT, (uint)11, "bye", "");
 				Assert.Throws<EndOfStreamException>(delegate { client.Receive(); });
 				Assert.Contains(UtilAPI.Core.FormatString(UtilAPI.Core.GetString("Info.ClientClosed"), ""), Log);
-				Assert.Contains("(bye)", Log);
+				Assert.Contains(DisconnectCode.BY_APPLICATION + "(bye)", Log);
 			}
 		}
 	}

@@ -307,6 +307,8 @@ namespace SSHServerAPI.SCP
         {           
             m_buffer = packet.ReadBytes(nDataLen);
             
+            // Bytes past the C line's size (scp's closing zero) are not file data.
+            nDataLen = (int)Math.Min(nDataLen, m_FileSize - m_BytesCopied);
             m_fileStream.Write(m_buffer, 0, nDataLen);
             m_BytesCopied += nDataLen;
 

@@ -498,8 +498,8 @@ namespace SSHServerAPI.Transport
 			// The version line ends with CR LF.
 			byte[]	send = System.Text.Encoding.ASCII.GetBytes(Version + "\r\n");
 
-			// Send what we support
-			_Send(send, 0, send.Length, new AsyncCallback(_OnSendVersion), send);
+			// Send what we support, before any packet can go out
+			_PacketSend(send, 0, send.Length);
 
 			Log(LogLevel.DEBUG, LogSeverity.INFORMATION, LogType.GENERAL, 0, "Info.SendVersion", Version);
 

@@ -235,7 +235,7 @@ namespace SSHServerAPI.Transport
 						m_PacketIn.PrepareForPayloadProcessing();
 
 						// Reason code first, then the optional text, which may be empty.
-						DisconnectCode		reason = (DisconnectCode)(int)m_PacketIn.Buffer.ReadUInt32();
+						DisconnectCode		reason = (DisconnectCode)(int)m_PacketIn.Buffer.ReadUInt32(true);
 						string				msg    = m_PacketIn.Buffer.ReadPrefixedString();
 
 						System.Text.StringBuilder	sb	= new System.Text.StringBuilder();
