@@ -448,11 +448,6 @@ namespace SSHServerAPI.Transport
 				m_Socket.BeginReceive(Buf, nOffset, nRecv, SocketFlags.None, cb, UserData);
 		}
 
-		protected void _Send(byte[] Buffer, int nOffset, int nLen, AsyncCallback cb, object UserData)
-		{
-			m_Socket.BeginSend(Buffer, nOffset, nLen, SocketFlags.None, cb, UserData);
-		}
-
 		/// <summary>
 		/// Write callback of m_TCPWriteStream; each write is sent in order. A missing socket is
 		/// reported only before close.
@@ -471,26 +466,6 @@ namespace SSHServerAPI.Transport
 			}
 		}
  
-		// This method calls EndSend()
-		public void AsyncSendNOP(IAsyncResult ar)
-		{
-			if(m_RunState == RunState.CLOSED)
-				return;
-			try
-			{
-				m_Socket.EndSend(ar);
-			}
-			catch(SocketException e)
-			{
-				Log(LogLevel.OPERATIONAL, LogSeverity.CRITICAL, LogType.NETWORK, (uint)e.ErrorCode, e.Message);
-				Close(true);
-			}
-			catch(System.Exception)
-			{
-				Close(true);
-			}
-		}
-
 
 		// This is the inital negotiation greeting. 
 		protected void _StartVersionNegotiation(string Version)
@@ -511,24 +486,6 @@ namespace SSHServerAPI.Transport
 			_Receive(recvByte, 0, recvByte.Length, new AsyncCallback(_OnRecvVersionChar), UserData);
 		}
 		
-		// This is the callback for _StartVersionNegotiation() sending
-		protected void _OnSendVersion(IAsyncResult ar)
-		{
-			try 
-			{
-				m_Socket.EndSend(ar);
-			}
-			catch(SocketException e)
-			{
-				Log(LogLevel.OPERATIONAL, LogSeverity.CRITICAL, LogType.NETWORK, (uint)e.ErrorCode, e.Message);
-				Close(true);
-			}
-			catch(System.Exception)
-			{
-				Close(true);
-			}
-		}
-
 		// This is the callback for _StartVersionNegotiation() receiving
 		protected void _OnRecvVersionChar(IAsyncResult ar)
 		{
