@@ -303,7 +303,9 @@ namespace Tests
 				s.ReadPacket(PacketType.SSH_MSG_USERAUTH_SUCCESS);
 				Assert.Equal("dsa", s.Session.User.UserName);
 
-				// A key that is not the user's, and hosts that allow passwords only.
+				// A key cut short, a key that is not the user's, and hosts that allow passwords only.
+				Assert.False(auth.Request("alice", "publickey", false, "ssh-rsa", Blob(rsa).Take(100).ToArray()));
+				Failure(s);
 				foreach(string strUser in new string[] { "alice", "alice@LOCAL_SINGLE", "alice@LOCAL_TLIST" })
 				{
 					Assert.False(auth.Request(strUser, "publickey", false, (strUser == "alice") ? "ssh-dss" : "ssh-rsa", Blob((strUser == "alice") ? dsa : rsa)));

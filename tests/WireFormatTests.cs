@@ -55,6 +55,9 @@ namespace Tests
 			wire.Position = 5;
 			Assert.Equal(1, wire.ReadByte());
 			Assert.Equal(11u, wire.ReadUInt32(true));
+
+			// Core's write stream has no position delegate: setting its position does nothing.
+			new DynStream().Position = 0;
 		}
 
 		[Fact]
@@ -64,6 +67,9 @@ namespace Tests
 			Assert.True(key.IsRSAKey);
 			// As `ssh-keygen -l -E md5` prints it: the first byte, 0x0d, keeps its zero.
 			Assert.Equal("0d:8c:1b:b0:bf:38:4b:d2:76:e3:35:37:e5:eb:95:b9", key.GetFingerprint());
+			// A header wrapped over two lines.
+			string strWrapped = File.ReadAllText(DataFile("rsa.ssh2")).Replace("1024-bit RSA", "1024-bit \\\nRSA");
+			Assert.True(key.IsEqual(SSHPubKeyFormat.FromBase64(System.Text.Encoding.ASCII.GetBytes(strWrapped))));
 
 			AsymmetricKey pem = new AsymmetricKey();
 			Assert.True(pem.LoadPubKey(File.ReadAllBytes(DataFile("rsa.pkcs8"))));

@@ -70,7 +70,7 @@ namespace SSHCommonAPI
 
 				// A short final row is padded with three spaces per missing byte so its ASCII
 				// column lines up with the full rows.
-				if(c == 0x0F || i+1 == this.Length)
+				if(c == 0x0F || i+1 == nLen)
 				{
 					for(int x=0xf-c; x>0; x--)
 						Output.Append("   ");
@@ -340,14 +340,14 @@ namespace SSHCommonAPI
 
 		/// <summary>
 		/// Caps a read at the remaining bytes so a length prefix larger than the data gives a short
-		/// result instead of reading past the end.
+		/// result instead of reading past the end; a prefix past int's range reads as negative here.
 		/// </summary>
 		private int ClampToRemaining(int nLen)
 		{
 			long nRemaining = Length - Position;
 			if(nRemaining < 0)
 				nRemaining = 0;
-			return nLen > nRemaining ? (int)nRemaining : nLen;
+			return (nLen < 0 || nLen > nRemaining) ? (int)nRemaining : nLen;
 		}
 
 		public string ReadPrefixedString()

@@ -170,6 +170,8 @@ namespace SSHCommonAPI
 			}
 			catch(Exception exc)
 			{
+				// A key whose numbers did not all read is neither type.
+				m_KeyBlob = null;
 				Trace.WriteLine(exc);
 			}
 		}
@@ -194,8 +196,8 @@ namespace SSHCommonAPI
 		}
 
 		/// <summary>
-		/// Reads "---- BEGIN SSH2 PUBLIC KEY ----" text; lines with ':' and continuation lines
-		/// ending in '\' are headers and are skipped.
+		/// Reads "---- BEGIN SSH2 PUBLIC KEY ----" text; lines with ':', lines ending in '\' and
+		/// the line after each of those are headers and are skipped.
 		/// </summary>
 		public static SSHPubKeyFormat FromBase64(byte[] bufBase64)
 		{
@@ -209,6 +211,7 @@ namespace SSHCommonAPI
 				System.IO.StreamReader		reader			= new System.IO.StreamReader(memStream);
 
 				string strLine;
+				string strPrevLine = "";
 
 				// The loop stops at the first empty line, so base64 placed after a blank line is
 				// not read.
@@ -234,7 +237,7 @@ namespace SSHCommonAPI
 							break;	// ignore rest of the stream.
 						}
 					}
-					else if(strLine.IndexOf(':') < 0 && !strLine.EndsWith("\\"))
+					else if(strLine.IndexOf(':') < 0 && !strLine.EndsWith("\\") && !strPrevLine.EndsWith("\\"))
 					{
 						// Base64 encoded data.  Decode it and put it into the stream.
 						if(cryptoStream == null)
@@ -244,6 +247,7 @@ namespace SSHCommonAPI
 							cryptoStream.WriteByte(Convert.ToByte(strLine[i]));
 					}
 					// ignore headers.
+					strPrevLine = strLine;
 				}
 
 				if(csBase64 != null)

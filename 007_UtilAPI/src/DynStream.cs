@@ -124,9 +124,8 @@ namespace UtilAPI
 		public override System.Int64 Position
 		{
 			get { return GetPositionCB != null? GetPositionCB() : 0; }
-			// Unlike the getter, the setter has no null check, so setting Position without a
-			// SetPositionCB delegate throws NullReferenceException.
-			set { SetPositionCB( value ); }
+			// Setting Position with no delegate does nothing.
+			set { if( SetPositionCB != null ) SetPositionCB( value ); }
 		}
 
 		public override void Flush()
