@@ -59,7 +59,7 @@ namespace Tests
 			}
 			Set("m_ServiceName", "ssh-connection");
 			Set("m_MethodName", strMethod);
-			return (strMethod == Auth_PWD) ? ProcessPwdAuth() : ProcessPubKeyAuth();
+			return (strMethod == Auth_PWD) ? ProcessPwdAuth() : (strMethod == Auth_HB) ? ProcessHostBasedAuth() : ProcessPubKeyAuth();
 		}
 
 		// What Process does for a name the host does not know.
@@ -147,6 +147,9 @@ namespace Tests
 				Assert.False(auth.Request("alice", "password", false, "wrong"));
 				Assert.Equal("publickey,password", Failure(s));
 				Assert.Null(s.Session.User);
+				Assert.True(SlotFree(host));
+				Assert.False(auth.Request("alice", "hostbased"));
+				Assert.Equal("publickey,password", Failure(s));
 				Assert.True(SlotFree(host));
 
 				Assert.True(auth.Request("alice", "password", false, "alice-pw"));

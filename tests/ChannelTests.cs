@@ -91,7 +91,10 @@ namespace Tests
 				s.Process(LoopbackSession.Packet(PacketType.SSH_MSG_CHANNEL_EOF, nId));
 				Closed(s);
 				nId = Open(s, 1000, out channel);
+				uint nOther = Open(s, 1000, out channel);
 				s.Process(LoopbackSession.Packet(PacketType.SSH_MSG_CHANNEL_CLOSE, nId));
+				Closed(s);
+				s.Process(LoopbackSession.Packet(PacketType.SSH_MSG_CHANNEL_CLOSE, nOther));
 				Closed(s);
 				Assert.True(s.Dispatch.NoChannels);
 			}
@@ -113,6 +116,8 @@ namespace Tests
 				s.Core.OnHeartbeat();
 				Closed(s);
 				Assert.Contains(UtilAPI.Core.FormatString(UtilAPI.Core.GetString("Info.SessionKilled"), nId), LogText(s));
+				// The unfinished upload's file is closed.
+				File.WriteAllText(Path.Combine(s.Session.Host.TopDir, "alice", "t.bin"), "");
 
 				nId = Open(s, 1 << 20, out channel);
 				s.Listener.NetworkTimeout = 1;

@@ -87,7 +87,7 @@ namespace Tests
 			m_Session.ReadPacket(PacketType.SSH_MSG_CHANNEL_CLOSE);
 
 			// -p: the T line comes first.
-			foreach(string strCommand in new string[] { "scp -f /alice/up.bin", "scp -p -f /alice/up.bin" })
+			foreach(string strCommand in new string[] { "scp -f /alice/up.bin", "scp -p -f up.bin" })
 			{
 				Channel down = m_Session.OpenChannel();
 				Assert.True(Exec(down, strCommand));
@@ -105,6 +105,16 @@ namespace Tests
 				m_Session.ReadPacket(PacketType.SSH_MSG_CHANNEL_CLOSE);
 			}
 			Assert.Equal(nSent + 2, counts.FilesSent);
+
+			// Into a folder given relative to the home: the C line names the file.
+			Channel into = m_Session.OpenChannel();
+			Assert.True(Exec(into, "scp -t ."));
+			Assert.Equal(new byte[] { 0 }, Receive(1));
+			Send(into, Encoding.ASCII.GetBytes("C0644 3 in.txt\n"));
+			Assert.Equal(new byte[] { 0 }, Receive(1));
+			Send(into, new byte[] { 1, 2, 3, 0 });
+			Assert.Equal(new byte[] { 0 }, Receive(1));
+			Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(Path.Combine(Root, "alice", "in.txt")));
 			Assert.Contains("FileDownloaded", File.ReadAllText(Path.Combine(m_Session.Folder, "notifications.log")));
 		}
 

@@ -99,6 +99,8 @@ namespace Tests
 		public void AReKeyTheServerStartsCompletesAndTrafficGoesOn()
 		{
 			Start();
+			// The second time a packet with a bad MAC is held back during the re-key: it is still checked.
+			foreach(bool bBadMac in new bool[] { false, true })
 			using(TestClient client = new TestClient(m_Listener.Port))
 			{
 				client.SendVersion(TestClient.Version + "\r\n");
@@ -108,11 +110,15 @@ namespace Tests
 				TestClient.Expect(client.Receive(), PacketType.SSH_MSG_USERAUTH_BANNER);
 
 				ArrayList transports = (ArrayList)typeof(SSHListener).GetField("m_lstTransports", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m_Listener);
-				((SSHServerAPI.Transport.Core)transports[0]).StartReKex();
-				client.KeyExchange("diffie-hellman-group1-sha1", "ssh-dss", "aes256-cbc", "hmac-md5", "none", client.Receive());
+				((SSHServerAPI.Transport.Core)transports[transports.Count - 1]).StartReKex();
+				byte[] kexInit = client.Receive();
+				if(bBadMac)
+					client.Send(new PacketOut(PacketType.SSH_MSG_IGNORE), true);
+				client.KeyExchange("diffie-hellman-group1-sha1", "ssh-dss", "aes256-cbc", "hmac-md5", "none", kexInit);
 
-				client.Send(PacketType.SSH_MSG_USERAUTH_REQUEST, "alice", "ssh-connection", "none");
-				Assert.Equal("7 " + UtilAPI.Core.GetString("Error.Expired"), TestClient.Disconnect(client.Receive()));
+				if(!bBadMac)
+					client.Send(PacketType.SSH_MSG_USERAUTH_REQUEST, "alice", "ssh-connection", "none");
+				Assert.Equal(bBadMac ? "5 " + UtilAPI.Core.GetString("Error.MacNotMatch") : "7 " + UtilAPI.Core.GetString("Error.Expired"), TestClient.Disconnect(client.Receive()));
 			}
 		}
 

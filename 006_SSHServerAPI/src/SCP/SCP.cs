@@ -53,8 +53,13 @@ namespace SSHServerAPI.SCP
             m_FileSize = 0;
             m_bCReceived = false;
 
-            //determine file name
+            //determine file name; a path without a leading slash, after the last option, starts at the user's home
             int nParamPos = strCommand.IndexOf(" /", 1);
+            if (nParamPos < 0)
+            {
+                nParamPos = strCommand.LastIndexOf(" -") + 3;
+                strCommand = strCommand.Insert(nParamPos + 1, m_Channel.Transport.ServerSession.User.HomeFolder.TrimEnd('/') + "/");
+            }
             string strParams = strCommand.Substring(3, nParamPos - 3);
             strCommand = strCommand.Replace("/", "\\");
             m_strPath = root + strCommand.Substring(1 + nParamPos);
@@ -86,11 +91,15 @@ namespace SSHServerAPI.SCP
                 m_bTime = true;
             }
 
-            m_fileStream = File.Open(m_strPath, fileMode, fileAccess, fileShare);
-            if (m_bUpload)
-                m_WMI.IncReceivesInProgress();
-            else
-                m_WMI.IncSendsInProgress();
+            // An upload into a folder opens its file once the C line names it.
+            if (!m_bUpload || !Directory.Exists(m_strPath))
+            {
+                m_fileStream = File.Open(m_strPath, fileMode, fileAccess, fileShare);
+                if (m_bUpload)
+                    m_WMI.IncReceivesInProgress();
+                else
+                    m_WMI.IncSendsInProgress();
+            }
 
             if (m_bUpload)
                 SendZero();
@@ -185,6 +194,13 @@ namespace SSHServerAPI.SCP
                                     string s = strLine.Substring(i + 1, j - (i + 1));
                                     strName = strLine.Substring(j + 1);
                                     m_FileSize = long.Parse(s);
+                                    if (m_fileStream == null)
+                                    {
+                                        // The name stays in the target folder.
+                                        m_strPath = Path.Combine(m_strPath, Path.GetFileName(strName.TrimEnd('\n')));
+                                        m_fileStream = File.Open(m_strPath, FileMode.Create, FileAccess.Write, FileShare.Read);
+                                        m_WMI.IncReceivesInProgress();
+                                    }
                                     m_nState = SCPState.TRANSFERRING;
                                     SendZero();
                                     if (nDataLen > strLine.Length + 1)
@@ -395,7 +411,8 @@ namespace SSHServerAPI.SCP
         public void Log(LogLevel level, LogSeverity severity, LogType type, string cmd)
         {
             m_Channel.Log(level, severity, type, "SCP", cmd, "", "", null);
-            m_Channel.Transport.ServerSession.IncErrorByType(type);
+            if (severity != LogSeverity.INFO)
+                m_Channel.Transport.ServerSession.IncErrorByType(type);
         }
     }
 }

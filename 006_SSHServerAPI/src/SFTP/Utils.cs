@@ -51,8 +51,9 @@ namespace SSHServerAPI.SFTP {
         internal static string JoinPath( ref LinkedList<string> DirSegs ) {
             StringBuilder strPath = new StringBuilder();
             // A leading "/" segment is written once here and skipped in the loop, so "/", "a", "b"
-            // joins to "/a/b".
-            strPath.Append( DirSegs.First.Value );
+            // joins to "/a/b" and "a", "b" to "a/b".
+            if( DirSegs.First.Value == "/" )
+                strPath.Append( DirSegs.First.Value );
 
             bool bAppend = true;
             foreach( string Seg in DirSegs ) {

@@ -316,7 +316,7 @@ namespace SSHServerAPI.Transport
 				m_Transport.SendPacket(Packet3);
 			}
 			Log(LogLevel.INFORMATIONAL, LogSeverity.MAJOR, LogType.FILE,
-				"channel", "subsystem", "Error.FailedChannelRequest", strRequest);
+				"channel", "subsystem", null, "Error.FailedChannelRequest", strRequest);
 
 			return 0;
 		} // ChannelRequest

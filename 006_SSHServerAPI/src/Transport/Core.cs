@@ -638,8 +638,11 @@ namespace SSHServerAPI.Transport
 			// Callbacks that complete after Close do nothing.
 			if(m_RunState == RunState.CLOSED)
 				return;
+			bool bLocked = false;
 			try
 			{
+				// SendPacket encrypts into m_buffer under the same lock.
+				System.Threading.Monitor.Enter(this, ref bLocked);
 				int	nRecv = m_Socket.EndReceive(ar);
 				ar = null;
 				if(nRecv == 0)
@@ -872,6 +875,11 @@ namespace SSHServerAPI.Transport
 				Log(LogLevel.OPERATIONAL, LogSeverity.CRITICAL, LogType.FILE, 0, "OnPacketReceive, {0}: {1}", e.Message, e.StackTrace);
 				Close(true);
 			}
+			finally
+			{
+				if(bLocked)
+					System.Threading.Monitor.Exit(this);
+			}
 		}
 
 		protected void _ProcessReadPacket(SSH2BufferStream _Packet, byte[] PacketMAC, byte[] ReadMAC)
@@ -916,9 +924,10 @@ namespace SSHServerAPI.Transport
 						// The packet dispatcher will drop disconnectpackets for us to be able to send them from here
 						Packet.Buffer = new SSH2BufferStream();
 						// A copy is queued because m_ReadStream is reused for the next packet once
-						// this method resets it below. ProcessQueuedPackets replays the queue.
+						// this method resets it below, and so is the received MAC, m_MACRead.
+						// ProcessQueuedPackets replays the queue with both MACs.
 						Packet.Buffer.WriteStream(_Packet, false);
-						m_lstPacketIn.Add(Packet);
+						m_lstPacketIn.Add(new object[] { Packet, PacketMAC, ReadMAC == null ? null : ReadMAC.Clone() });
 					}
 				}
 				else if(this.ServerSession.Listener.ForceKeyRex && this.TransferredBytes >= MaxByteCount)
@@ -927,7 +936,7 @@ namespace SSHServerAPI.Transport
 					// the new key exchange.
 					Packet.Buffer = new SSH2BufferStream();
 					Packet.Buffer.WriteStream(_Packet, false);
-					m_lstPacketIn.Add(Packet);
+					m_lstPacketIn.Add(new object[] { Packet, PacketMAC, ReadMAC == null ? null : ReadMAC.Clone() });
 					StartReKex();
 				}
 				else
@@ -1054,7 +1063,7 @@ namespace SSHServerAPI.Transport
 		/// <summary>
 		/// Call only after key exchange has ended; otherwise SendPacket would add to m_lstPacketOut
 		/// while it is being enumerated, and ArrayList throws on that. Outgoing packets go first,
-		/// then the held incoming ones, without MAC arguments.
+		/// then the held incoming ones, each with the MACs it arrived with.
 		/// </summary>
 		public void ProcessQueuedPackets()
 		{
@@ -1064,9 +1073,9 @@ namespace SSHServerAPI.Transport
 			}
 			m_lstPacketOut.Clear();
 
-			foreach(PacketIn Packet in m_lstPacketIn)
+			foreach(object[] Queued in m_lstPacketIn)
 			{
-				m_Dispatch.Process(Packet.Buffer, null, null);
+				m_Dispatch.Process(((PacketIn)Queued[0]).Buffer, (byte[])Queued[1], (byte[])Queued[2]);
 			}
 			m_lstPacketIn.Clear();
 		}

@@ -601,10 +601,10 @@ namespace SSHServerAPI.Transport
 		private void	CloseChannel ( Channel channel )
 		{
 			// Takes this lock and then the list lock; any other path that needs both must take
-			// them in the same order.
+			// them in the same order. A channel already taken off the list is not closed again.
 			lock ( this )
 			{
-				if ( m_ExecState != ExecState.CLOSED )
+				if ( FindChannel ( (int)channel.LocalId ) == channel )
 				{
 					m_ExecState			= ExecState.CLOSED;
 

@@ -136,7 +136,7 @@ namespace SSHServerAPI.Transport
                 m_nClientPort = ((IPEndPoint)socket.RemoteEndPoint).Port;
             }
 
-            m_Host = defaultHost;
+            Host = defaultHost;
         }
         public void Dispose()
         {

@@ -319,14 +319,11 @@ namespace SSHServerAPI.Transport.Auth
 
 		protected bool ProcessHostBasedAuth()
 		{
-			// Host-based login is not supported. The slot is released and true ends processing
-			// without a success packet.
-			if (m_AuthUser.SysAdmin == false) {
-				m_AuthHost.DecrementConnection(m_AuthUser.AnonUser);
-			}
+			// Host-based login is not supported. It fails as a refused method does: UserAuthFailed
+			// releases the slot and sends the methods that are left.
 
 			// not supported
-			return true;
+			return UserAuthFailed(false);
 		}
 
 		protected bool ProcessPwdAuth()
