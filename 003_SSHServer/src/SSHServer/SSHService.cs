@@ -110,7 +110,7 @@ namespace SSHServer
 			listeners = Core.GetListeners(new Core.NewListenerCB(_NewListener), UtilAPI.ServiceType.SvcWSFTP);
 			if ( listeners == null )
 			{
-				Log(UtilAPI.LogLevel.Minor, UtilAPI.LogSeverity.Critical, UtilAPI.LogType.Success, "Error.FailedCreateListener");
+				Log(UtilAPI.LogLevel.Minor, UtilAPI.LogSeverity.Critical, UtilAPI.LogType.Failure, "Error.FailedCreateListener");
 				return;
 			}
 
@@ -177,6 +177,11 @@ namespace SSHServer
 		protected override void OnStop()
 		{
 			Log(UtilAPI.LogLevel.Major, UtilAPI.LogSeverity.Info, UtilAPI.LogType.Success, "***Priveren WS_FTP Service Stopping***");
+
+			// The heartbeat stops with the service; OnStart attaches its handler again. A beat
+			// still running restarts the timer only for one tick that no handler takes.
+			this.HeartBeatTimer.Stop();
+			this.HeartBeatTimer.Elapsed -= new ElapsedEventHandler(HeartBeatTimer_Elapsed);
 
 			// Set before stopping listeners so Core sees the shutdown while they close.
 			Core.SetExiting(true);

@@ -200,8 +200,7 @@ namespace SSHServer
 			// AutoReset is false, so the timer fires once and the handler restarts it. A slow
 			// heartbeat therefore never overlaps the next one.
 			this.HeartBeatTimer.Interval = 10000; // Msec
-			// This handler is added on every OnStart. A second start on the same instance would
-			// attach it twice.
+			// This handler is added on every OnStart; OnStop takes it off again.
 			this.HeartBeatTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.HeartBeatTimer_Elapsed);
 			this.HeartBeatTimer.AutoReset = false;
 			this.HeartBeatTimer.Start();
@@ -248,6 +247,11 @@ namespace SSHServer
 		{
 			// Log that we are stopping
 			Log(LogLevel.basic, LogSeverity.force, LogType.both_server, "***Priveren SSH Service Stopping***");
+
+			// The heartbeat stops with the service; OnStart attaches its handler again. A beat
+			// still running restarts the timer only for one tick that no handler takes.
+			this.HeartBeatTimer.Stop();
+			this.HeartBeatTimer.Elapsed -= new System.Timers.ElapsedEventHandler(this.HeartBeatTimer_Elapsed);
 
 			// Tell core we are exiting
 			Core.SetExiting(true);
