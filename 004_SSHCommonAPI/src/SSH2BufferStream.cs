@@ -143,7 +143,7 @@ namespace SSHCommonAPI
 		/// </summary>
 		public void WriteInt64(Int64 Val)
 		{
-			Int64 nVal = (Int64)Val;
+			Int64 nVal = Val;
 
 			nVal = System.Net.IPAddress.HostToNetworkOrder(nVal);
 			m_Writer.Write(nVal);
@@ -370,15 +370,12 @@ namespace SSHCommonAPI
 		public byte[] ReadPrefixedByteString()
 		{
 			int nLen = (int)ReadUInt32(true);
-			byte[] b = m_Reader.ReadBytes(ClampToRemaining(nLen));
-
-			return b;
+			return m_Reader.ReadBytes(ClampToRemaining(nLen));
 		}
 
 		public byte[] ReadBytes(int nLen)
 		{
-			byte[] b = m_Reader.ReadBytes(ClampToRemaining(nLen));
-			return b;
+			return m_Reader.ReadBytes(ClampToRemaining(nLen));
 		}
 
 		/// <summary>

@@ -34,8 +34,7 @@ namespace SSHCommonAPI.Transport.Kex {
 			tmpHash.Update(m_Hash, 0, m_Hash.Length);
 			byte[] DataToSign = tmpHash.Final();
 
-			Signature tmpSig = new Signature();
-			m_Sig = tmpSig.Sign(DataToSign, HostKey);
+			m_Sig = new Signature().Sign(DataToSign, HostKey);
 		}
 
 		public void ComputeClient(string HashAlgo, string ClientVersion, string ServerVersion, byte[] I_C, byte[] I_S, Stream HostKeyBlob, BigNum ClientKey, BigNum ServerKey, BigNum SharedSecret, AsymmetricKey HostKey, byte[] SigBlob) {
