@@ -219,7 +219,7 @@ namespace SSHServerAPI.Transport
                     // and the client window. For example, 100000 bytes with a max packet of 32768
                     // and a window of 50000 sends 32768, then 17232, and leaves 50000 bytes unsent
                     // with the window at 0.
-                    long nAvailable = Math.Min((long)((buffer.Length) - (buffer.Position)), (long)m_nMaxPacketSize);
+                    long nAvailable = Math.Min(buffer.Length - buffer.Position, (long)m_nMaxPacketSize);
                     int nDataSize = (int)Math.Min(nAvailable, (long)m_nClientWindowSize);
                     PacketOut Packet;
                     Packet = new PacketOut(PacketType.SSH_MSG_CHANNEL_DATA);
@@ -228,8 +228,7 @@ namespace SSHServerAPI.Transport
 
                     Packet.Payload.WriteUInt32((uint)nDataSize, true);
 
-                    byte[] data = buffer.GetBuffer();
-                    Packet.Payload.Write(data, (int)buffer.Position, nDataSize);
+                    Packet.Payload.Write(buffer.GetBuffer(), (int)buffer.Position, nDataSize);
                     buffer.Position += nDataSize;
 
                     //Send the Packet Down
@@ -240,8 +239,7 @@ namespace SSHServerAPI.Transport
                 // bytes, which is empty if everything went out. A stream that was empty on entry
                 // is left untouched.
                 SSH2BufferStream temp = new SSH2BufferStream();
-                int length = (int)(buffer.Length - buffer.Position);
-                temp.Write(buffer.GetBuffer(), (int)buffer.Position, length);
+                temp.Write(buffer.GetBuffer(), (int)buffer.Position, (int)(buffer.Length - buffer.Position));
                 buffer = temp;
             }
             return 1;
@@ -271,10 +269,10 @@ namespace SSHServerAPI.Transport
 					// A reply is sent only when the client set the want-reply flag.
 					if (bRep)  // should we reply?
 					{
-						PacketOut Packet3 = new PacketOut(
+						PacketOut Packet = new PacketOut(
 							PacketType.SSH_MSG_CHANNEL_SUCCESS);
-						Packet3.Payload.WriteUInt32(RemoteId, true);
-						m_Transport.SendPacket(Packet3);
+						Packet.Payload.WriteUInt32(RemoteId, true);
+						m_Transport.SendPacket(Packet);
 					}
 
 					return 1;
@@ -300,9 +298,9 @@ namespace SSHServerAPI.Transport
 				{
 					if (bRep)
 					{
-						PacketOut Packet3 = new PacketOut(PacketType.SSH_MSG_CHANNEL_SUCCESS);
-						Packet3.Payload.WriteUInt32(RemoteId, true);
-						m_Transport.SendPacket(Packet3);
+						PacketOut Packet = new PacketOut(PacketType.SSH_MSG_CHANNEL_SUCCESS);
+						Packet.Payload.WriteUInt32(RemoteId, true);
+						m_Transport.SendPacket(Packet);
 					}
 					return 1;
 				}
@@ -310,10 +308,10 @@ namespace SSHServerAPI.Transport
 			// Request failed
 			if (bRep)  // should we reply?
 			{
-				PacketOut Packet3 = new PacketOut(
+				PacketOut Packet = new PacketOut(
 					PacketType.SSH_MSG_CHANNEL_FAILURE);
-				Packet3.Payload.WriteUInt32(RemoteId, true);
-				m_Transport.SendPacket(Packet3);
+				Packet.Payload.WriteUInt32(RemoteId, true);
+				m_Transport.SendPacket(Packet);
 			}
 			Log(LogLevel.INFORMATIONAL, LogSeverity.MAJOR, LogType.FILE,
 				"channel", "subsystem", null, "Error.FailedChannelRequest", strRequest);
@@ -392,17 +390,15 @@ namespace SSHServerAPI.Transport
                 return 0;
             }
 	
-            SSH2BufferStream streamCopy = new SSH2BufferStream();
-            // This refers to the caller's own stream, not a copy. SendSSHPackets then swaps it for
-            // a stream holding just the remainder.
-            streamCopy = buffer;
+            // SendSSHPackets swaps the caller's stream for a stream holding just the remainder.
+            SSH2BufferStream streamRest = buffer;
 
-            SendSSHPackets(ref streamCopy);
+            SendSSHPackets(ref streamRest);
             // Anything the client window could not take is held in m_SendBuffer until
             // AdjustClientWindow grants more room.
-            if (streamCopy.Length > 0)
+            if (streamRest.Length > 0)
             {
-                m_SendBuffer.Write(streamCopy.GetBuffer(), 0, (int)streamCopy.Length);
+                m_SendBuffer.Write(streamRest.GetBuffer(), 0, (int)streamRest.Length);
                 Log(LogLevel.DEBUG, LogSeverity.CRITICAL, LogType.FILE, "channel", "sendpacket", null, "Warn.NoRoomOnClientWindow");
             }
 
@@ -431,14 +427,12 @@ namespace SSHServerAPI.Transport
                 return 0;
             }
 
-            SSH2BufferStream streamCopy = new SSH2BufferStream();
-            // This refers to the packet's own buffer, not a copy, until SendSSHPackets replaces it
-            // with the remainder.
-            streamCopy = packet.Buffer;
-            SendSSHPackets(ref streamCopy);
-            if (streamCopy.Length > 0)
+            // SendSSHPackets swaps the packet's own buffer for a stream holding just the remainder.
+            SSH2BufferStream streamRest = packet.Buffer;
+            SendSSHPackets(ref streamRest);
+            if (streamRest.Length > 0)
             {
-                m_SendBuffer.Write(streamCopy.GetBuffer(), 0, (int)streamCopy.Length);
+                m_SendBuffer.Write(streamRest.GetBuffer(), 0, (int)streamRest.Length);
                 Log(LogLevel.DEBUG, LogSeverity.CRITICAL, LogType.FILE, "channel", "sendpacket", null, "Warn.NoRoomOnClientWindow");
             }
 

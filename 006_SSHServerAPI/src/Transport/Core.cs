@@ -480,9 +480,9 @@ namespace SSHServerAPI.Transport
 
 			// We want to receive one byte at the time
 			byte[]	recvByte = new byte[1];
-			MemoryStream	Version_stream = new MemoryStream(MAX_VERSION_LEN * 2);
+			MemoryStream	VersionStream = new MemoryStream(MAX_VERSION_LEN * 2);
 
-			object		UserData = new object[] { recvByte, Version_stream };
+			object		UserData = new object[] { recvByte, VersionStream };
 			_Receive(recvByte, 0, recvByte.Length, new AsyncCallback(_OnRecvVersionChar), UserData);
 		}
 		
@@ -699,8 +699,7 @@ namespace SSHServerAPI.Transport
 						if(m_RunState == RunState.CLOSED)
 							return;
 
-						PacketParseState state = m_PacketParseState;
-						switch(state)
+						switch(m_PacketParseState)
 						{
 							case PacketParseState.PACKET_HEADER:
 								// The MAC input starts with the 32-bit sequence number in network
@@ -708,8 +707,7 @@ namespace SSHServerAPI.Transport
 								// BitConverter uses host order, hence the swap.
 								if(m_bMACRead && m_nRead == 0)
 								{
-									int s = IPAddress.HostToNetworkOrder(m_nReadSequenceID);
-									m_RMACTransform.Update(BitConverter.GetBytes(s), 0, 4);
+									m_RMACTransform.Update(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(m_nReadSequenceID)), 0, 4);
 								}
 								// At most one cipher block is decrypted here. That is enough to
 								// expose the packet length and padding length before the rest is
@@ -850,9 +848,9 @@ namespace SSHServerAPI.Transport
 			}
 			catch(SocketException e)
 			{
-				// 10053 can be received if our socket is closed, because the remote socket send a close before we reads --
+				// ConnectionAborted can be received if our socket is closed, because the remote socket send a close before we reads --
 				// just handle it like a normal closure, which is a remote socket close.
-				if(e.ErrorCode == 10053 || e.ErrorCode == 10054)
+				if(e.SocketErrorCode == SocketError.ConnectionAborted || e.SocketErrorCode == SocketError.ConnectionReset)
 				{
 					if(m_Dispatch == null || m_Dispatch.NoChannels)
 					{
@@ -974,30 +972,28 @@ namespace SSHServerAPI.Transport
 				}
 				else
 				{
-					SSH2BufferStream Stream_1 = new SSH2BufferStream();
-					Stream_1.Position = 5;
-					Stream_1.Write(Packet.Payload.GetBuffer(), 0, (int)Packet.Payload.Length);
+					SSH2BufferStream DumpStream = new SSH2BufferStream();
+					DumpStream.Position = 5;
+					DumpStream.Write(Packet.Payload.GetBuffer(), 0, (int)Packet.Payload.Length);
 
 
-					// FinalizePacket receives the write cipher's block size under this name.
-					int mac_size = Utils.GetCipherBlockSize(ServerSession.WriteIO.Encryption.Selected);
-					Packet.FinalizePacket(mac_size, m_WCompStream);
+					int nBlockSize = Utils.GetCipherBlockSize(ServerSession.WriteIO.Encryption.Selected);
+					Packet.FinalizePacket(nBlockSize, m_WCompStream);
 
-					Stream_1.Position = 0;
-					Stream_1.Write(Packet.Header.GetBuffer(), 0, (int)Packet.Header.Length);
+					DumpStream.Position = 0;
+					DumpStream.Write(Packet.Header.GetBuffer(), 0, (int)Packet.Header.Length);
 
 					if(UtilAPI.Core.GetLogLevel() == LogLevel.VERBOSE)
 					{
 						string packetTypeName = UtilAPI.Core.FormatString(UtilAPI.Core.GetString("Info.SendPacket"), PacketType);
-						Log(LogLevel.VERBOSE, LogSeverity.INFORMATION, LogType.GENERAL, 0, "{0}", packetTypeName + Environment.NewLine + Stream_1.ToHexDump(Math.Min(s_nMaxLogLen, Stream_1.Length)));
+						Log(LogLevel.VERBOSE, LogSeverity.INFORMATION, LogType.GENERAL, 0, "{0}", packetTypeName + Environment.NewLine + DumpStream.ToHexDump(Math.Min(s_nMaxLogLen, DumpStream.Length)));
 					}
 				
 					if(MACWrite)
 					{
 						// The outgoing MAC covers the sequence number in network order, then the
 						// unencrypted length, payload and padding.
-						int l = IPAddress.HostToNetworkOrder(m_nWriteSequenceID);
-						m_WMACTransform.Update(BitConverter.GetBytes(l), 0, 4);
+						m_WMACTransform.Update(BitConverter.GetBytes(IPAddress.HostToNetworkOrder(m_nWriteSequenceID)), 0, 4);
 					}
 					m_WriteStream.Position = 0;
 					m_WriteStream.Write(Packet.Header.GetBuffer(), 0, (int)Packet.Header.Length);
@@ -1014,16 +1010,16 @@ namespace SSHServerAPI.Transport
 					// leaves room for it.
 					if((m_WriteStream.Position + 32) >= m_buffer.Length)
 					{
-						int n = 0;
-						int nOff = Math.Min((int)m_WriteStream.Position - n, m_buffer.Length);
+						int nOff = 0;
+						int nLen = Math.Min((int)m_WriteStream.Position - nOff, m_buffer.Length);
 
-						while(nOff > 0)
+						while(nLen > 0)
 						{
-							m_WEncTransform.TransformBlock(m_WriteStream.GetBuffer(), n, nOff, m_buffer, 0);
-							m_TCPWriteStream.Write(m_buffer, 0, nOff);
+							m_WEncTransform.TransformBlock(m_WriteStream.GetBuffer(), nOff, nLen, m_buffer, 0);
+							m_TCPWriteStream.Write(m_buffer, 0, nLen);
 
-							n += nOff;
-							nOff = Math.Min((int)m_WriteStream.Position - n, m_buffer.Length);
+							nOff += nLen;
+							nLen = Math.Min((int)m_WriteStream.Position - nOff, m_buffer.Length);
 						}
 						if(m_bMACWrite)
 						{

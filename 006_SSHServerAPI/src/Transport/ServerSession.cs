@@ -318,7 +318,7 @@ namespace SSHServerAPI.Transport
                 if (m_QuotaUsage == null)
                 {
                     uint nMaxFileCount = 0;
-                    uint nTmpThreshold = 0;
+                    uint nFileCountThreshold = 0;
 
                     User.GetFileQuota(ref m_fileCountQR, ref m_fileCountTR);
 
@@ -331,9 +331,9 @@ namespace SSHServerAPI.Transport
 
                     if (m_fileCountTR != null)
                     {
-                        nTmpThreshold = m_fileCountTR.QuotaCountThreshold;
-                        if (nTmpThreshold == SessionQuotaUsage.NO_FILE_THRESHOLD)
-                            nTmpThreshold = 0;
+                        nFileCountThreshold = m_fileCountTR.QuotaCountThreshold;
+                        if (nFileCountThreshold == SessionQuotaUsage.NO_FILE_THRESHOLD)
+                            nFileCountThreshold = 0;
                     }
 
                     long nTotalFileSize = 0;
@@ -349,15 +349,15 @@ namespace SSHServerAPI.Transport
                         m_diskSpaceTR.QuotaSpaceThreshold != SessionQuotaUsage.NO_FILE_LIMIT && m_diskSpaceTR.QuotaSpaceThreshold > 0)
                         nFileSizeThreshold = CalculateBytes(m_diskSpaceTR.QuotaSpaceThreshold, m_diskSpaceTR.QuotaSpaceThresholdUnits);
 
-                    QuotaUsageInfo nTotalUsageInfo = new QuotaUsageInfo();
-                    if (nTotalFileSize != 0 || nMaxFileCount != 0 || nTmpThreshold != 0 || nFileSizeThreshold != 0)
-                        homeFolder.GetQuotaUsageInfo(ref nTotalUsageInfo, true/*recursive*/);
+                    QuotaUsageInfo totalUsageInfo = new QuotaUsageInfo();
+                    if (nTotalFileSize != 0 || nMaxFileCount != 0 || nFileCountThreshold != 0 || nFileSizeThreshold != 0)
+                        homeFolder.GetQuotaUsageInfo(ref totalUsageInfo, true/*recursive*/);
 
                     m_QuotaUsage = UtilAPI.Core.AddQuotaUsage(
-                        Host, User, ref nTotalUsageInfo,
+                        Host, User, ref totalUsageInfo,
                         (nMaxFileCount == 0) ? SessionQuotaUsage.NO_FILE_LIMIT : nMaxFileCount,
                         (nTotalFileSize == 0) ? SessionQuotaUsage.NO_SPACE_LIMIT : (ulong)nTotalFileSize,
-                        (nTmpThreshold == 0) ? SessionQuotaUsage.NO_FILE_THRESHOLD : nTmpThreshold,
+                        (nFileCountThreshold == 0) ? SessionQuotaUsage.NO_FILE_THRESHOLD : nFileCountThreshold,
                         (nFileSizeThreshold == 0) ? SessionQuotaUsage.NO_SPACE_THRESHOLD : (ulong)nFileSizeThreshold);
                 }
 
@@ -367,7 +367,7 @@ namespace SSHServerAPI.Transport
                 m_BWLimit = User.GetBWLimit();
                 if (m_BWLimit > 0)
                 {
-                    Log(LogLevel.LVL_PROGRESS, LogSeverity.SEV_INFORMATION, 0, 0, 
+                    Log(LogLevel.LVL_PROGRESS, LogSeverity.SEV_INFORMATION, LogType.GENERAL, 0, 
                         "Info.BWLimit", m_BWLimit);
                     m_BWLimit *= 1000;
                 }
@@ -394,14 +394,14 @@ namespace SSHServerAPI.Transport
             return value;
         }
 
-        public void SendQuotaNotification(PARSENotiEvent nEvent, string srcFile, ulong nBytesNoAdded)
+        public void SendQuotaNotification(PARSENotiEvent nEvent, string srcFile, ulong nBytesNotAdded)
         {
             UtilAPI.QuotaUsageInfo usageinfo = new UtilAPI.QuotaUsageInfo();
             QuotaUsage.GetQuotaUsageInfo(ref usageinfo);
 
             m_Notification.SendQuotaNotification(nEvent, m_Host, m_User, this.GetHashCode(),
                                                  usageinfo.m_nFileCount,
-                                                 usageinfo.m_nTotalFileSize + nBytesNoAdded,
+                                                 usageinfo.m_nTotalFileSize + nBytesNotAdded,
                                                  null/*QuotaRule qr*/, srcFile);
         }
 

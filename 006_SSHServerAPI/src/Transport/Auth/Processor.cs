@@ -267,7 +267,7 @@ namespace SSHServerAPI.Transport.Auth
 			}
 			
 			// if this is FALSE we are attempting a "test" for key indentity
-			bool bSig = !PacketIn.Buffer.ReadBool();
+			bool bQuery = !PacketIn.Buffer.ReadBool();
 
 			string strPubKeyAlgo = PacketIn.Buffer.ReadPrefixedString();
 
@@ -293,7 +293,7 @@ namespace SSHServerAPI.Transport.Auth
 		
 			LogUser(LogLevel.Debug, LogSeverity.Alert, LogType.Unknown, "Info.VerifyClientKey", keyClient.GetFingerprint());
 					
-			if (bSig) {
+			if (bQuery) {
                 PacketOut pOut = new PacketOut();
                 pOut.WritePacketType(PacketType.Userauth_PK_OK);
                 pOut.Payload.WritePrefixedString(keyClient.KeyID);

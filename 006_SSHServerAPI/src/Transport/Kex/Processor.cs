@@ -107,7 +107,7 @@ namespace SSHServerAPI.Transport.Kex
 								);
 			// Both KEXINIT payloads are kept as sent and received because they go into the
 			// exchange hash.
-			m_SCKexInitPayload	= ((MemoryStream)packet.Payload).ToArray();
+			m_SCKexInitPayload	= packet.Payload.ToArray();
 			Core.SendPacket ( packet );
 			// Cleared at once, so service requests are refused until NEWKEYS completes.
 			Core.ServerSession.KeyExchanged	= false;
@@ -291,15 +291,15 @@ namespace SSHServerAPI.Transport.Kex
 					break;
 				case	KexState.KEXDH_INIT:
 					{
-						BigNum		sig				= null;
+						BigNum		clientDHPub				= null;
 
-						PacketIn.ParseKexDHInit	( ref sig );
+						PacketIn.ParseKexDHInit	( ref clientDHPub );
 
-						BigNum		ret				= new UtilAPI.BigNum();
-						ret.FromBin ( m_DH.ComputeKey ( sig ) );
+						BigNum		sharedSecret				= new UtilAPI.BigNum();
+						sharedSecret.FromBin ( m_DH.ComputeKey ( clientDHPub ) );
 						// The shared secret is kept in MPI form, which is the form hashed by
 						// _BuildKey.
-						m_SharedSecret	= ret.ToMPI();
+						m_SharedSecret	= sharedSecret.ToMPI();
 					
 						string	strVersion;
 						// The version string hashed must be exactly the one the client received,
@@ -322,9 +322,9 @@ namespace SSHServerAPI.Transport.Kex
 													m_CSKexInitPayload,
 													m_SCKexInitPayload,
 													Core.ServerSession.HostKeyBlob,
-													sig,
+													clientDHPub,
 													m_DH.GetPubKey(),
-													ret,
+													sharedSecret,
 													Core.ServerSession.HostKey
 												);
 
@@ -349,8 +349,8 @@ namespace SSHServerAPI.Transport.Kex
 							m_KexState	= KexState.KEX_NEWKEYS;
 
 							{
-								sig.Dispose();
-								ret.Dispose();
+								clientDHPub.Dispose();
+								sharedSecret.Dispose();
 							}
 
 							// ********** Build the NEWKEYS Packet
@@ -369,29 +369,29 @@ namespace SSHServerAPI.Transport.Kex
 						// *********** Compute keys
 						// *********** Client to server Initial IV
 						int			nInitialIVLenCS	= UtilAPI.Utils.GetCipherIVLength( Core.ServerSession.ReadIO.Encryption.Selected );
-						byte[]		nInitialIVCS	= _BuildKey ( 'A', nInitialIVLenCS );
+						byte[]		initialIVCS	= _BuildKey ( 'A', nInitialIVLenCS );
 
 						// *********** Server to client Initial IV
 						int			nInitialIVLenSC	= UtilAPI.Utils.GetCipherIVLength( Core.ServerSession.WriteIO.Encryption.Selected );
-						byte[]		nInitialIVSC	= _BuildKey ( 'B', nInitialIVLenSC );
+						byte[]		initialIVSC	= _BuildKey ( 'B', nInitialIVLenSC );
 
 						// *********** Client to server Encryption Key
 						int			nEncKeyLenCS	= UtilAPI.Utils.GetCipherKeyLength( Core.ServerSession.ReadIO.Encryption.Selected );
-						byte[]		nEncKeyCS		= _BuildKey ( 'C', nEncKeyLenCS );
+						byte[]		encKeyCS		= _BuildKey ( 'C', nEncKeyLenCS );
 
 						// *********** Server to client Encryption Key
 						int			nEncKeyLenSC	= UtilAPI.Utils.GetCipherKeyLength( Core.ServerSession.WriteIO.Encryption.Selected );
-						byte[]		nEncKeySC		= _BuildKey ( 'D', nEncKeyLenSC );
+						byte[]		encKeySC		= _BuildKey ( 'D', nEncKeyLenSC );
 
 						// *********** Client to server Integrity Key
 						int			nIntegKeyLenCS	= UtilAPI.Utils.GetHMACKeyLength( Core.ServerSession.ReadIO.HMAC.Selected );
-						byte[]		nIntegKeyCS		= _BuildKey ( 'E', nIntegKeyLenCS );
+						byte[]		integKeyCS		= _BuildKey ( 'E', nIntegKeyLenCS );
 
 						// *********** Server to Client Integrity Key
 						int			nIntegKeyLenSC	= UtilAPI.Utils.GetHMACKeyLength( Core.ServerSession.WriteIO.HMAC.Selected );
-						byte[]		nIntegKeySC		= _BuildKey ( 'F', nIntegKeyLenSC );
+						byte[]		integKeySC		= _BuildKey ( 'F', nIntegKeyLenSC );
 
-						Core.ConfigureNewKeys ( nInitialIVCS, nInitialIVSC, nEncKeyCS, nEncKeySC, nIntegKeyCS, nIntegKeySC );
+						Core.ConfigureNewKeys ( initialIVCS, initialIVSC, encKeyCS, encKeySC, integKeyCS, integKeySC );
 
 						Core.ServerSession.Log (	LogLevel.INFO,
 													LogSeverity.NORMAL,
