@@ -48,7 +48,7 @@ namespace SSHServerAPI.SCP
             m_SessionStats = new SessionStats();
             m_SessionStats.SetUserName(m_Channel.Transport.ServerSession.User.UserName);
             m_SessionStats.SetClientIPAddress(m_Channel.Transport.ClientIPEndPoint.ToString());
-            m_SessionStats.Init(m_SessionID.ToString(), channel.Transport.ServerSession.Host, (UtilAPI.Listener)channel.Transport.ServerSession.Listener, channel.Transport.ServerSession.User);
+            m_SessionStats.Init(m_SessionID.ToString(), channel.Transport.ServerSession.Host, channel.Transport.ServerSession.Listener, channel.Transport.ServerSession.User);
             m_strCommand = strCommand;
             m_FileSize = 0;
             m_bCReceived = false;
@@ -191,9 +191,9 @@ namespace SSHServerAPI.SCP
                                     int i = strLine.IndexOf(" ");
                                     string strChmod = strLine.Substring(0, i);
                                     int j = strLine.IndexOf(" ", i + 1);
-                                    string s = strLine.Substring(i + 1, j - (i + 1));
+                                    string strSize = strLine.Substring(i + 1, j - (i + 1));
                                     strName = strLine.Substring(j + 1);
-                                    m_FileSize = long.Parse(s);
+                                    m_FileSize = long.Parse(strSize);
                                     if (m_fileStream == null)
                                     {
                                         // The name stays in the target folder.
@@ -205,7 +205,7 @@ namespace SSHServerAPI.SCP
                                     SendZero();
                                     if (nDataLen > strLine.Length + 1)
                                     {
-                                        int nDataLeft = nDataLen - (int)(strLine.Length + 1);
+                                        int nDataLeft = nDataLen - (strLine.Length + 1);
                                         RecvData(packet, nDataLeft);
                                     }
                                 }
@@ -217,7 +217,7 @@ namespace SSHServerAPI.SCP
                             Log(LogLevel.LEVEL_DEBUG, LogSeverity.INFO, LogType.SCP, "T received");
                             SendZero();
                         }
-                        else if (nCommand == (byte)0)
+                        else if (nCommand == 0)
                         {
                             m_packet.Position = 0;
                             
@@ -272,7 +272,7 @@ namespace SSHServerAPI.SCP
                 case SCPState.TRANSFERRING:
                     {
                         if (m_bUpload)
-                            RecvData(packet, (int)nDataLen);
+                            RecvData(packet, nDataLen);
                         else
                             SendDataFromFile();
 

@@ -48,7 +48,7 @@ namespace SSHServerAPI.SFTP {
             m_SessionStats = new SessionStats();
             m_SessionStats.SetUserName( m_Session.User.UserName );
             m_SessionStats.SetClientIPAddress( channel.Transport.ClientIPEndPoint.ToString() );
-            m_SessionStats.Init( Guid.NewGuid().ToString(), m_Session.Host, (UtilAPI.Listener)m_Session.Listener, m_Session.User );
+            m_SessionStats.Init( Guid.NewGuid().ToString(), m_Session.Host, m_Session.Listener, m_Session.User );
         }
 
 
@@ -516,7 +516,7 @@ namespace SSHServerAPI.SFTP {
             if( !bFolder && ( attrs.Flags & SFTPAttrFlags.SSH_FILEXFER_ATTR_PERMISSIONS ) != 0 ) {
                 // Without the owner's write bit (0200) the file becomes read-only.
                 FileAttributes fa = File.GetAttributes( strPath );
-                if( ( (uint)attrs.m_permissions & 0x80 ) != 0 )
+                if( ( attrs.m_permissions & SFTPPermissions.S_IWUSR ) != 0 )
                     File.SetAttributes( strPath, fa & ~FileAttributes.ReadOnly );
                 else
                     File.SetAttributes( strPath, fa | FileAttributes.ReadOnly );
@@ -577,17 +577,17 @@ namespace SSHServerAPI.SFTP {
                 if( ( flags & SFTPAttrFlags.SSH_FILEXFER_ATTR_ACCESSTIME ) != 0 ) {
                     attrs.m_atime = p.ReadInt64( true );
                     if( bSub )
-                        attrs.m_atime_seconds = p.ReadUInt32( true );
+                        attrs.m_atime_nseconds = p.ReadUInt32( true );
                 }
                 if( ( flags & SFTPAttrFlags.SSH_FILEXFER_ATTR_CREATETIME ) != 0 ) {
                     attrs.m_createtime = p.ReadInt64( true );
                     if( bSub )
-                        attrs.m_createtime_seconds = p.ReadUInt32( true );
+                        attrs.m_createtime_nseconds = p.ReadUInt32( true );
                 }
                 if( ( flags & SFTPAttrFlags.SSH_FILEXFER_ATTR_MODIFYTIME ) != 0 ) {
                     attrs.m_mtime = p.ReadInt64( true );
                     if( bSub )
-                        attrs.m_mtime_seconds = p.ReadUInt32( true );
+                        attrs.m_mtime_nseconds = p.ReadUInt32( true );
                 }
             }
 
@@ -670,11 +670,11 @@ namespace SSHServerAPI.SFTP {
             if( ( flags & SFTPAttrFlags.SSH_FILEXFER_ATTR_PERMISSIONS ) != 0 )
                 b.WriteUInt32( (uint)attrs.m_permissions & 0xFFF, true );
             if( ( flags & SFTPAttrFlags.SSH_FILEXFER_ATTR_ACCESSTIME ) != 0 )
-                WriteTime( b, attrs.m_atime, attrs.m_atime_seconds, bSub );
+                WriteTime( b, attrs.m_atime, attrs.m_atime_nseconds, bSub );
             if( ( flags & SFTPAttrFlags.SSH_FILEXFER_ATTR_CREATETIME ) != 0 )
-                WriteTime( b, attrs.m_createtime, attrs.m_createtime_seconds, bSub );
+                WriteTime( b, attrs.m_createtime, attrs.m_createtime_nseconds, bSub );
             if( ( flags & SFTPAttrFlags.SSH_FILEXFER_ATTR_MODIFYTIME ) != 0 )
-                WriteTime( b, attrs.m_mtime, attrs.m_mtime_seconds, bSub );
+                WriteTime( b, attrs.m_mtime, attrs.m_mtime_nseconds, bSub );
         }
 
 

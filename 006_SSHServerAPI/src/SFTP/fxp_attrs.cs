@@ -48,9 +48,9 @@ namespace SSHServerAPI.SFTP {
         public DateTime ModifyTime {
             get {
                 DateTime d = new DateTime( 1970, 1, 1 );
-                d = d.AddSeconds( (double)this.m_mtime );
+                d = d.AddSeconds( this.m_mtime );
                 // The sub-second field is divided by 1,000,000 before being added as milliseconds.
-                d = d.AddMilliseconds( (double)( this.m_mtime_seconds / 1000000 ) );
+                d = d.AddMilliseconds( this.m_mtime_nseconds / 1000000 );
                 return d;
             }
             set {
@@ -60,7 +60,7 @@ namespace SSHServerAPI.SFTP {
                 this.m_mtime = (long)d.TotalSeconds;
                 // Sub-second part in nanoseconds: ticks are 100 ns, so 2.5 s past a whole second
                 // gives 5,000,000 ticks and 500,000,000 ns.
-                this.m_mtime_seconds = (UInt32)( d.Ticks % 10000000 ) * 100;
+                this.m_mtime_nseconds = (UInt32)( d.Ticks % TimeSpan.TicksPerSecond ) * 100;
                 this.m_flags |= SFTPAttrFlags.SSH_FILEXFER_ATTR_MODIFYTIME;
             }
         }
@@ -74,7 +74,7 @@ namespace SSHServerAPI.SFTP {
             set {
                 TimeSpan d = value - new DateTime( 1970, 1, 1 );
                 this.m_createtime = (long)d.TotalSeconds;
-                this.m_createtime_seconds = (UInt32)( d.Ticks % 10000000 ) * 100;
+                this.m_createtime_nseconds = (UInt32)( d.Ticks % TimeSpan.TicksPerSecond ) * 100;
                 this.m_flags |= SFTPAttrFlags.SSH_FILEXFER_ATTR_CREATETIME;
             }
         }
@@ -84,7 +84,7 @@ namespace SSHServerAPI.SFTP {
             set {
                 TimeSpan d = value - new DateTime( 1970, 1, 1 );
                 this.m_atime = (long)d.TotalSeconds;
-                this.m_atime_seconds = (UInt32)( d.Ticks % 10000000 ) * 100;
+                this.m_atime_nseconds = (UInt32)( d.Ticks % TimeSpan.TicksPerSecond ) * 100;
                 this.m_flags |= SFTPAttrFlags.SSH_FILEXFER_ATTR_ACCESSTIME;
             }
         }
@@ -108,19 +108,19 @@ namespace SSHServerAPI.SFTP {
 
         public long m_atime;
 
-        public UInt32 m_atime_seconds;
+        public UInt32 m_atime_nseconds;
 
         public long m_createtime;
 
-        public UInt32 m_createtime_seconds;
+        public UInt32 m_createtime_nseconds;
 
         public long m_mtime;
 
-        public UInt32 m_mtime_seconds;
+        public UInt32 m_mtime_nseconds;
 
         public long m_ctime;
 
-        public UInt32 m_ctime_seconds;
+        public UInt32 m_ctime_nseconds;
 
         public string m_strACL;
     }

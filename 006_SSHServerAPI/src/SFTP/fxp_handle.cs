@@ -49,11 +49,11 @@ namespace SSHServerAPI.SFTP {
                 m_file.Close();
 
                 if( m_bDeleteOnClose ) {
-                    FileInfo strFile = new FileInfo( m_file.Name );
+                    FileInfo fileInfo = new FileInfo( m_file.Name );
 
                     // A failed delete is swallowed so the rest of the cleanup still runs.
                     try {
-                        strFile.Delete();
+                        fileInfo.Delete();
                     }
                     catch { }
                 }
