@@ -42,20 +42,18 @@ namespace SSHServer
 
 				// The InstallUtil path is built from the registered framework root plus the
 				// v2.0.50727 folder.
-				Process proc = Process.Start(frameworkPath + "v2.0.50727\\InstallUtil.exe", "\"" + exeName + "\"");
+				Process.Start(frameworkPath + "v2.0.50727\\InstallUtil.exe", "\"" + exeName + "\"");
 			}
 			else if ( argList.Contains("-remove") || argList.Contains("-uninstall") )
 			{
 				string frameworkPath = GetFrameworkPath();
 				string exeName = GetExeName();
 
-				Process proc = Process.Start(frameworkPath + "v2.0.50727\\InstallUtil.exe", "-uninstall \"" + exeName + "\"");
+				Process.Start(frameworkPath + "v2.0.50727\\InstallUtil.exe", "-uninstall \"" + exeName + "\"");
 			}
 			else
 			{
-				SSHService service = new SSHService();
-
-				ServiceBase.Run(service);
+				ServiceBase.Run(new SSHService());
 			}
 		}
 
@@ -91,7 +89,7 @@ namespace SSHServer
 		/// </summary>
 		Listener _NewListener()
 		{
-			return (Listener)new SSHServerAPI.SSHListener();
+			return new SSHServerAPI.SSHListener();
 		}
 
 		protected override void OnStart(string[] args)

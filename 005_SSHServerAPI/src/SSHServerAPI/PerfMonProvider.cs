@@ -75,87 +75,87 @@ namespace SSHServerAPI
 				CounterCreationDataCollection categoryItems = new CounterCreationDataCollection();
 
 				// counter types
-				CounterCreationData item1 = new CounterCreationData();
+				CounterCreationData ConnAttempts = new CounterCreationData();
 				// NumberOfItems32 holds a 32-bit value, which matches the UInt32 counts copied in
 				// Publish.
-				item1.CounterType=PerformanceCounterType.NumberOfItems32;
-				item1.CounterName="Connection Attempts";
-				categoryItems.Add(item1);
+				ConnAttempts.CounterType=PerformanceCounterType.NumberOfItems32;
+				ConnAttempts.CounterName="Connection Attempts";
+				categoryItems.Add(ConnAttempts);
 
-				CounterCreationData item2 = new CounterCreationData();
-				item2.CounterType=PerformanceCounterType.NumberOfItems32;
-				item2.CounterName="Current Connections";
-				categoryItems.Add(item2);
+				CounterCreationData CurrConn = new CounterCreationData();
+				CurrConn.CounterType=PerformanceCounterType.NumberOfItems32;
+				CurrConn.CounterName="Current Connections";
+				categoryItems.Add(CurrConn);
 
-				CounterCreationData item3 = new CounterCreationData();
-				item3.CounterType=PerformanceCounterType.NumberOfItems32;
-				item3.CounterName="Files Deleted";
-				categoryItems.Add(item3);
+				CounterCreationData FilesDeleted = new CounterCreationData();
+				FilesDeleted.CounterType=PerformanceCounterType.NumberOfItems32;
+				FilesDeleted.CounterName="Files Deleted";
+				categoryItems.Add(FilesDeleted);
 
-				CounterCreationData item4 = new CounterCreationData();
-				item4.CounterType=PerformanceCounterType.NumberOfItems32;
-				item4.CounterName="Files Received";
-				categoryItems.Add(item4);
+				CounterCreationData FilesReceived = new CounterCreationData();
+				FilesReceived.CounterType=PerformanceCounterType.NumberOfItems32;
+				FilesReceived.CounterName="Files Received";
+				categoryItems.Add(FilesReceived);
 
-				CounterCreationData item5 = new CounterCreationData();
-				item5.CounterType=PerformanceCounterType.NumberOfItems32;
-				item5.CounterName="File Receive Errors";
-				categoryItems.Add(item5);
+				CounterCreationData FileReceiveErrors = new CounterCreationData();
+				FileReceiveErrors.CounterType=PerformanceCounterType.NumberOfItems32;
+				FileReceiveErrors.CounterName="File Receive Errors";
+				categoryItems.Add(FileReceiveErrors);
 
-				CounterCreationData item6 = new CounterCreationData();
-				item6.CounterType=PerformanceCounterType.NumberOfItems32;
-				item6.CounterName="Files Sent";
-				categoryItems.Add(item6);
+				CounterCreationData FilesSent = new CounterCreationData();
+				FilesSent.CounterType=PerformanceCounterType.NumberOfItems32;
+				FilesSent.CounterName="Files Sent";
+				categoryItems.Add(FilesSent);
 
-				CounterCreationData item7 = new CounterCreationData();
-				item7.CounterType=PerformanceCounterType.NumberOfItems32;
-				item7.CounterName="File Send Errors";
-				categoryItems.Add(item7);
+				CounterCreationData FileSendErrors = new CounterCreationData();
+				FileSendErrors.CounterType=PerformanceCounterType.NumberOfItems32;
+				FileSendErrors.CounterName="File Send Errors";
+				categoryItems.Add(FileSendErrors);
 
-				CounterCreationData item8 = new CounterCreationData();
-				item8.CounterType=PerformanceCounterType.NumberOfItems32;
-				item8.CounterName="Logon Attempts";
-				categoryItems.Add(item8);
+				CounterCreationData LogonAttempts = new CounterCreationData();
+				LogonAttempts.CounterType=PerformanceCounterType.NumberOfItems32;
+				LogonAttempts.CounterName="Logon Attempts";
+				categoryItems.Add(LogonAttempts);
 
-				CounterCreationData item9 = new CounterCreationData();
-				item9.CounterType=PerformanceCounterType.NumberOfItems32;
-				item9.CounterName="Maximum Connections";
-				categoryItems.Add(item9);
+				CounterCreationData MaxConnections = new CounterCreationData();
+				MaxConnections.CounterType=PerformanceCounterType.NumberOfItems32;
+				MaxConnections.CounterName="Maximum Connections";
+				categoryItems.Add(MaxConnections);
 
-				CounterCreationData item10 = new CounterCreationData();
-				item10.CounterType=PerformanceCounterType.NumberOfItems32;
-				item10.CounterName="Receives in Progress";
-				categoryItems.Add(item10);
+				CounterCreationData ReceivesInProgress = new CounterCreationData();
+				ReceivesInProgress.CounterType=PerformanceCounterType.NumberOfItems32;
+				ReceivesInProgress.CounterName="Receives in Progress";
+				categoryItems.Add(ReceivesInProgress);
 
-				CounterCreationData item11 = new CounterCreationData();
-				item11.CounterType=PerformanceCounterType.NumberOfItems32;
-				item11.CounterName="Sends in Progress";
-				categoryItems.Add(item11);
+				CounterCreationData SendsInProgress = new CounterCreationData();
+				SendsInProgress.CounterType=PerformanceCounterType.NumberOfItems32;
+				SendsInProgress.CounterName="Sends in Progress";
+				categoryItems.Add(SendsInProgress);
 
-				CounterCreationData item12 = new CounterCreationData();
-				item12.CounterType=PerformanceCounterType.NumberOfItems32;
-				item12.CounterName="Total Connections";
-				categoryItems.Add(item12);
+				CounterCreationData TotalConn = new CounterCreationData();
+				TotalConn.CounterType=PerformanceCounterType.NumberOfItems32;
+				TotalConn.CounterName="Total Connections";
+				categoryItems.Add(TotalConn);
 
-				CounterCreationData item13 = new CounterCreationData();
-				item13.CounterType=PerformanceCounterType.NumberOfItems32;
-				item13.CounterName="Network Errors";
-				categoryItems.Add(item13);
+				CounterCreationData NetworkErrors = new CounterCreationData();
+				NetworkErrors.CounterType=PerformanceCounterType.NumberOfItems32;
+				NetworkErrors.CounterName="Network Errors";
+				categoryItems.Add(NetworkErrors);
 
-				CounterCreationData item14 = new CounterCreationData();
-				item14.CounterType=PerformanceCounterType.NumberOfItems32;
-				item14.CounterName="OS Errors";
-				categoryItems.Add(item14);
+				CounterCreationData OSErrors = new CounterCreationData();
+				OSErrors.CounterType=PerformanceCounterType.NumberOfItems32;
+				OSErrors.CounterName="OS Errors";
+				categoryItems.Add(OSErrors);
 
-				CounterCreationData item15 = new CounterCreationData();
-				item15.CounterType=PerformanceCounterType.NumberOfItems32;
-				item15.CounterName="Protocol Errors";
-				categoryItems.Add(item15);
+				CounterCreationData ProtocolErrors = new CounterCreationData();
+				ProtocolErrors.CounterType=PerformanceCounterType.NumberOfItems32;
+				ProtocolErrors.CounterName="Protocol Errors";
+				categoryItems.Add(ProtocolErrors);
 
-				CounterCreationData item16 = new CounterCreationData();
-				item16.CounterType=PerformanceCounterType.NumberOfItems32;
-				item16.CounterName="User Errors";
-				categoryItems.Add(item16);
+				CounterCreationData UserErrors = new CounterCreationData();
+				UserErrors.CounterType=PerformanceCounterType.NumberOfItems32;
+				UserErrors.CounterName="User Errors";
+				categoryItems.Add(UserErrors);
 
 				// Creating a category needs administrative rights; an exception here propagates
 				// out of Initialize rather than returning false.
