@@ -1,5 +1,5 @@
-extern alias SSH003;
-extern alias SSH005;
+extern alias SSHServiceProgram;
+extern alias SSHServerProgram;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -20,15 +20,15 @@ namespace Tests
 	public class ProgramTests
 	{
 		[Fact]
-		public void The005ProgramStartsAndPublishesCounts()
+		public void TheSSHServerProgramStartsAndPublishesCounts()
 		{
-			Run(typeof(SSH005::SSHServer.SSHService), ServiceType.SFTP);
+			Run(typeof(SSHServerProgram::SSHServer.SSHService), ServiceType.SFTP);
 		}
 
 		[Fact]
-		public void The003ProgramStartsAndPublishesCounts()
+		public void TheSSHServiceProgramStartsAndPublishesCounts()
 		{
-			Run(typeof(SSH003::SSHServer.SSHService), ServiceType.SvcWSFTP);
+			Run(typeof(SSHServiceProgram::SSHServer.SSHService), ServiceType.SvcWSFTP);
 		}
 
 		private static void Run(Type serviceType, ServiceType service)

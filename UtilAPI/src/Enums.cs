@@ -2,7 +2,7 @@ namespace UtilAPI
 {
 	/// <summary>
 	/// The service a listener in the settings belongs to: SFTP for the SSH server program,
-	/// SvcWSFTP for the 003 program.
+	/// SvcWSFTP for the SSHService program.
 	/// </summary>
 	public enum ServiceType
 	{
