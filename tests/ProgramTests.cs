@@ -62,6 +62,8 @@ namespace Tests
 			{
 				Call(svc, "OnStop");
 				((System.Timers.Timer)serviceType.GetField("HeartBeatTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(svc)).Dispose();
+				// Disposed here: its finalizer would otherwise run Core.Cleanup during a later test.
+				((IDisposable)svc).Dispose();
 				Environment.SetEnvironmentVariable("SSHSERVER_SETTINGS", null);
 			}
 
