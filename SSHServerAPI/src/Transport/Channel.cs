@@ -380,12 +380,11 @@ namespace SSHServerAPI.Transport
 
 		public int SendSCPPacket(SSH2BufferStream buffer)
 		{
-		    uint nPacketLength = (uint)buffer.Length;
             // While earlier data is still queued, new data is appended behind it so the byte order
             // is kept. The 0 return tells the caller it was only queued.
             if (m_SendBuffer.Length > 0)
             {
-                m_SendBuffer.Write(buffer.GetBuffer(), 0, (int)nPacketLength);
+                m_SendBuffer.Write(buffer.GetBuffer(), 0, (int)buffer.Length);
                 Log(LogLevel.DEBUG, LogSeverity.CRITICAL, LogType.FILE, "channel", "sendpacket", null, "Warn.NoRoomOnClientWindow");
                 return 0;
             }
